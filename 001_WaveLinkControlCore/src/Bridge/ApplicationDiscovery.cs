@@ -6,6 +6,18 @@ namespace WaveLinkControl.Core.Bridge;
 /// </summary>
 public sealed record RunningApplicationCandidate(string Name, IReadOnlyList<(int ProcessId, long StartTimeUtcTicks)> Processes);
 
+/// <summary>
+/// One running process as the builder sees it: its executable, the names its file reports and the
+/// (process id, start time) pair that tells this instance apart from a later one.
+/// </summary>
+public sealed record RunningApplicationMetadata(string ExecutablePath, string? FileDescription, string? ProductName, int ProcessId, long StartTimeUtcTicks);
+
+/// <summary>
+/// One installed application: Provenance is the executable path, package app id or shortcut path
+/// that Source ("executable", "package" or "steamShortcut") names.
+/// </summary>
+public sealed record InstalledApplicationMetadata(string Name, string Provenance, string Source);
+
 public static class RunningApplicationCandidateBuilder
 {
     /// <summary>
@@ -22,12 +34,42 @@ public static class RunningApplicationCandidateBuilder
             .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
             .Take(256)];
 
-    private static string? ValidName(string? name)
+    internal static string? ValidName(string? name)
     {
         name = name?.Trim();
         // Null, blank, over 256 characters or containing control characters all yield null.
         return !string.IsNullOrWhiteSpace(name) && name.Length <= 256 && !name.Any(char.IsControl) ? name : null;
     }
+}
+
+public static class InstalledApplicationCandidateBuilder
+{
+    public static bool IsCandidateName(string? name) => RunningApplicationCandidateBuilder.ValidName(name) is not null;
+
+    /// <summary>
+    /// Only steam://rungameid/ followed by a Steam game id of 1 to 20 ASCII digits.
+    /// </summary>
+    public static bool IsSteamGameUrl(string? url)
+    {
+        if (url is null || !url.StartsWith("steam://rungameid/", StringComparison.OrdinalIgnoreCase)) return false;
+        string appId = url["steam://rungameid/".Length..];
+        return appId.Length is >= 1 and <= 20 && appId.All(char.IsAsciiDigit);
+    }
+
+    /// <summary>
+    /// Same rules as the running builder: names compare case-insensitively, a name claimed by more
+    /// than one provenance is dropped rather than guessed, and at most 256 entries are returned in
+    /// name order.
+    /// </summary>
+    public static IReadOnlyList<InstalledApplicationMetadata> Build(IEnumerable<InstalledApplicationMetadata> input) =>
+        [.. input.Where(x => !string.IsNullOrWhiteSpace(x.Provenance))
+            .Select(x => x with { Name = RunningApplicationCandidateBuilder.ValidName(x.Name)! })
+            .Where(x => x.Name is not null)
+            .GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
+            .Where(g => g.Select(x => x.Provenance).Distinct(StringComparer.OrdinalIgnoreCase).Take(2).Count() == 1)
+            .Select(g => g.First())
+            .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
+            .Take(256)];
 }
 
 public static class ShortcutIconMetadata
@@ -59,11 +101,8 @@ public static class ShortcutIconMetadata
             else if (key.Equals("IconIndex", StringComparison.OrdinalIgnoreCase) && index is not null) return null;
             else if (key.Equals("IconIndex", StringComparison.OrdinalIgnoreCase)) index = value;
         }
-        if (url is null || !url.StartsWith("steam://rungameid/", StringComparison.OrdinalIgnoreCase)) return null;
-        string appId = url["steam://rungameid/".Length..];
-        // Only a Steam game id of 1 to 20 ASCII digits with no icon index or index "0" is
-        // accepted.
-        if (appId.Length is < 1 or > 20 || !appId.All(char.IsAsciiDigit) || (index is not null && index != "0")) return null;
+        // Only a Steam game URL with no icon index or index "0" is accepted.
+        if (!InstalledApplicationCandidateBuilder.IsSteamGameUrl(url) || (index is not null && index != "0")) return null;
         return ParseIconLocation(icon, false);
     }
 

@@ -153,7 +153,7 @@ public sealed class WaveLinkApplicationDiscovery : IApplicationDiscovery, IDispo
                 .OrderBy(app => app.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(app => app.Id, StringComparer.Ordinal)
                 .ToArray();
-            return new(resolved);
+            return new(resolved, null);
         }
     }
 
@@ -195,12 +195,12 @@ public sealed class WaveLinkApplicationDiscovery : IApplicationDiscovery, IDispo
             return client.Snapshot.Channels
                 .SelectMany(channel => channel.Apps)
                 .Where(ValidApplication)
-                .Select(app => new ObservedApplicationIdentity(app.Id, app.Name, IsCurrentlyReported: true, IsRecentlyObserved: false))
+                .Select(app => new ObservedApplicationIdentity(app.Id, app.Name, Assigned: true, Focus: false))
                 .Concat(applications.Values.Select(entry => new ObservedApplicationIdentity(
                     entry.Application.Id,
                     entry.Application.Name,
-                    IsCurrentlyReported: false,
-                    IsRecentlyObserved: true)))
+                    Assigned: false,
+                    Focus: true)))
                 .Take(512)
                 .ToArray();
         }

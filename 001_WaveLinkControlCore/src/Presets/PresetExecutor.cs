@@ -428,7 +428,7 @@ public sealed class PresetExecutor
                 return fadedOut && await commands.SetChannelAsync(
                         ChannelId,
                         TargetLevel,
-                        muted: true,
+                        isMuted: true,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -527,7 +527,7 @@ public sealed class PresetExecutor
                         ChannelId,
                         MixId,
                         TargetLevel,
-                        muted: true,
+                        isMuted: true,
                         cancellationToken)
                     .ConfigureAwait(false);
             }

@@ -85,15 +85,15 @@ public sealed class WaveLinkStateStore
             // Live wins only while Connected and a live snapshot exists; otherwise any cached
             // snapshot is reported, even when disconnected.
             var source = _status == WaveLinkConnectionStatus.Connected && _liveSnapshot is not null
-                ? BridgeSnapshotSource.WaveLinkLive
+                ? BridgeSnapshotSource.Live
                 : _cachedSnapshot is not null
-                    ? BridgeSnapshotSource.Cache
+                    ? BridgeSnapshotSource.Cached
                     : BridgeSnapshotSource.None;
 
             return new BridgeRuntimeState(
                 _status,
                 source,
-                source == BridgeSnapshotSource.WaveLinkLive ? _liveChannelCount : 0,
+                source == BridgeSnapshotSource.Live ? _liveChannelCount : 0,
                 _cachedChannelCount,
                 _lastLiveSnapshotAt,
                 _lastRetryAt,
