@@ -54,6 +54,47 @@ public sealed class WaveLinkProtocolCapture : IAsyncDisposable
         return changed;
     }
 
+    /// <summary>
+    /// Starts a capture with the default limits into a temporary file beside the target; the file
+    /// appears at the target only when the capture ends. A running capture is returned as it is.
+    /// </summary>
+    public ProtocolCaptureStatus Start(string artifactPath, CancellationToken cancellationToken = default)
+    {
+        ProtocolCaptureStatus changed;
+        lock (gate)
+        {
+            if (status.Phase == ProtocolCapturePhase.Capturing) return Status;
+            var target = Path.GetFullPath(artifactPath);
+            var temporary = Path.Combine(Path.GetDirectoryName(target)!, $".{Path.GetFileName(target)}.{Guid.NewGuid():N}.tmp");
+            FileStream? stream = null;
+            try { stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+            if (stream is null)
+                changed = status = new(ProtocolCapturePhase.Failed, null, DateTimeOffset.UtcNow, 0, 0, null, "fileUnavailable");
+            else
+            {
+                var session = new Session(stream, new ProtocolCaptureLimits(), cancellationToken, target, temporary);
+                active = session;
+                changed = status = new(ProtocolCapturePhase.Capturing, DateTimeOffset.UtcNow, null, 0, 0, target, null);
+                session.Timer = EndAfterDurationAsync(session);
+                session.Registration = session.Cancellation.Token.Register(() => Complete(session, "cancelled"));
+                session.Worker = Task.Run(() => WriteAsync(session));
+            }
+        }
+        Notify(changed);
+        return changed;
+    }
+
+    private static async Task EndAfterDurationAsync(Session session)
+    {
+        try
+        {
+            await Task.Delay(session.Limits.Duration, session.TimerCancellation.Token).ConfigureAwait(false);
+            Complete(session, "durationElapsed");
+        }
+        catch (OperationCanceledException) { }
+    }
+
     public void Record(string direction, ReadOnlyMemory<byte> frame)
     {
         var session = Volatile.Read(ref active);
