@@ -56,9 +56,9 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
         applications = new WaveLinkApplicationDiscovery(
             client,
             new CoreBridgeLogger(log),
-            applicationIconProvider: applicationIcons,
-            runningCandidates: new WindowsRunningApplicationCandidates(),
-            installedCandidates: new WindowsInstalledApplicationCandidates());
+            icons: applicationIcons,
+            running: new WindowsRunningApplicationCandidates(),
+            installed: new WindowsInstalledApplicationCandidates());
         // Advertising, client count and connection state are passed as delegates so each heartbeat
         // and snapshot reads current values.
         router = new BridgeCommandRouter(

@@ -445,15 +445,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var status = runtime.ProtocolCaptureStatus;
         // captureStarting covers the gap before the runtime reports Running, so capture and export
         // cannot start together.
-        bool working = captureStarting || status.Phase == Core.WaveLink.ProtocolCapturePhase.Running;
+        bool working = captureStarting || status.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing;
         captureItem.Enabled = !working && !bundleExporting;
         exportBundleItem.Enabled = !working && !bundleExporting;
         captureStatusItem.Text = captureStarting
             ? "Capture: starting…"
             : status.Phase switch
             {
-                Core.WaveLink.ProtocolCapturePhase.Running => $"Capture: running, {status.FrameCount} frames",
-                Core.WaveLink.ProtocolCapturePhase.Complete => $"Capture: complete, {status.FrameCount} frames",
+                Core.WaveLink.ProtocolCapturePhase.Capturing => $"Capture: running, {status.FrameCount} frames",
+                Core.WaveLink.ProtocolCapturePhase.Completed => $"Capture: complete, {status.FrameCount} frames",
                 Core.WaveLink.ProtocolCapturePhase.Failed => "Capture: failed",
                 _ => "Capture: idle"
             };
@@ -464,10 +464,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             captureNotificationPending = false;
             ShowDeveloperMessage(
-                status.Phase == Core.WaveLink.ProtocolCapturePhase.Complete
+                status.Phase == Core.WaveLink.ProtocolCapturePhase.Completed
                     ? $"Protocol capture is complete. Recorded {status.FrameCount} frames and omitted {status.DroppedFrames} frames. {CaptureEndDescription(status.CompletionReason)} Choose Export diagnostic bundle to save it."
                     : "Protocol capture could not finish. " + CaptureEndDescription(status.CompletionReason) + " Choose Protocol status for the current state, or start another capture.",
-                status.Phase == Core.WaveLink.ProtocolCapturePhase.Complete ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                status.Phase == Core.WaveLink.ProtocolCapturePhase.Completed ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         }
     }
 
@@ -549,10 +549,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         try
         {
             ReconnectResult result = await runtime.ReconnectAsync().ConfigureAwait(true);
-            // Connected and Canceled need no message. Every other outcome is reported as a
+            // RequestCompleted and Canceled need no message. Every other outcome is reported as a
             // failure.
             if (exiting
-                || result.Outcome == ReconnectOutcome.Connected
+                || result.Outcome == ReconnectOutcome.RequestCompleted
                 || result.Outcome == ReconnectOutcome.Canceled)
             {
                 return;
@@ -648,7 +648,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private async System.Threading.Tasks.Task StartProtocolCaptureAsync()
     {
-        if (exiting || dialogOpen || captureStarting || bundleExporting || runtime.ProtocolCaptureStatus.Phase == Core.WaveLink.ProtocolCapturePhase.Running)
+        if (exiting || dialogOpen || captureStarting || bundleExporting || runtime.ProtocolCaptureStatus.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing)
         {
             return;
         }
@@ -666,7 +666,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // Set before the phase check so that a capture which failed to start still produces a
             // result message on a later refresh.
             captureNotificationPending = true;
-            if (status.Phase == Core.WaveLink.ProtocolCapturePhase.Running)
+            if (status.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing)
             {
                 log.Info("diagnostics", "diagnostics.capture_started", "Started a sanitized local protocol capture.");
                 ShowDeveloperMessage(
@@ -704,7 +704,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             || dialogOpen
             || captureStarting
             || bundleExporting
-            || runtime.ProtocolCaptureStatus.Phase == Core.WaveLink.ProtocolCapturePhase.Running)
+            || runtime.ProtocolCaptureStatus.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing)
         {
             return;
         }
@@ -771,7 +771,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
             // Only a finished capture is attached, and only if its file still exists. Otherwise
             // the bundle is written without one.
-            string? capturePath = capture.Phase is Core.WaveLink.ProtocolCapturePhase.Complete or Core.WaveLink.ProtocolCapturePhase.Failed
+            string? capturePath = capture.Phase is Core.WaveLink.ProtocolCapturePhase.Completed or Core.WaveLink.ProtocolCapturePhase.Failed
                 ? capture.ArtifactPath is not null && File.Exists(capture.ArtifactPath) ? capture.ArtifactPath : null
                 : null;
             // The file name is copied out before the background write, so the worker does not read

@@ -106,12 +106,12 @@ internal sealed class WindowsHostRuntime : IHostStatusSource, IDisposable
         // port and advertising state.
         try
         {
-            bridge.StartAsync().GetAwaiter().GetResult();
+            bridge.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
             // Advertising needs a bound port; with no port the bridge is unreachable, so nothing
             // is advertised.
             if (bridge.Port is { } port)
             {
-                advertiser.StartAsync(port).GetAwaiter().GetResult();
+                advertiser.StartAsync(port, CancellationToken.None).GetAwaiter().GetResult();
             }
         }
         catch (Exception exception)
@@ -136,8 +136,8 @@ internal sealed class WindowsHostRuntime : IHostStatusSource, IDisposable
         started = false;
         try
         {
-            advertiser.StopAsync().GetAwaiter().GetResult();
-            bridge.StopAsync().GetAwaiter().GetResult();
+            advertiser.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
+            bridge.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception exception)
         {

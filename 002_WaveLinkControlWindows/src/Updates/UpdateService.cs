@@ -60,7 +60,12 @@ internal sealed class UpdateService
             string? packageNotes = null;
             // Reading package notes can throw outside an installed package; any failure falls back
             // to the embedded resource.
-            try { packageNotes = manager?.CurrentReleaseNotesMarkdown; }
+            try
+            {
+                // The running version's own package, among the packages Velopack keeps for this install.
+                IVelopackLocator locator = VelopackLocator.Current;
+                packageNotes = manager is null ? null : locator.GetLocalPackages().FirstOrDefault(package => package.Version == locator.CurrentlyInstalledVersion)?.NotesMarkdown;
+            }
             catch { }
             if (!string.IsNullOrWhiteSpace(packageNotes))
                 return packageNotes;

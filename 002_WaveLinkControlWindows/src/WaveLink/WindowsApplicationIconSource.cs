@@ -440,10 +440,10 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                                 try
                                 {
                                     link = ((dynamic)shell!).CreateShortcut(entry);
-                                    // autoAppendIndex makes an IconLocation without an index
-                                    // usable, while ExtractShortcutPng later parses the stored
-                                    // value with autoAppendIndex off.
-                                    target = ShortcutIconMetadata.ParseIconLocation((string?)((dynamic)link!).IconLocation, autoAppendIndex: true);
+                                    // hasIndex takes the ",0" index an IconLocation carries,
+                                    // while ExtractShortcutPng later parses the stored path
+                                    // with hasIndex off.
+                                    target = ShortcutIconMetadata.ParseIconLocation((string?)((dynamic)link!).IconLocation, hasIndex: true);
                                 }
                                 finally
                                 {
@@ -496,7 +496,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             // The path must still parse as an icon location and pass the local-path check at
             // extraction time. An executable is extracted as an associated icon, and any other
             // file is decoded as an icon.
-            string? iconLocation = ShortcutIconMetadata.ParseIconLocation(path, autoAppendIndex: false);
+            string? iconLocation = ShortcutIconMetadata.ParseIconLocation(path, hasIndex: false);
             if (iconLocation is null || !IsAllowedLocalPath(path, false))
                 return null;
             if (path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))

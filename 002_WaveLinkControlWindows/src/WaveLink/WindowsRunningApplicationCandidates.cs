@@ -53,6 +53,25 @@ internal sealed class WindowsRunningApplicationCandidates : IRunningApplicationC
         }
     }
 
+    /// <summary>
+    /// Current while the named candidate is listed and one of its processes still runs: the same
+    /// process id with the same start time, so a reused id does not count.
+    /// </summary>
+    public bool IsCurrent(string id)
+    {
+        RunningApplicationCandidate? candidate;
+        lock (gate) candidate = DateTimeOffset.UtcNow < expires ? candidates.FirstOrDefault(x => x.Name == id) : null;
+        return candidate is not null && candidate.Processes.Any(process =>
+        {
+            try
+            {
+                using var running = System.Diagnostics.Process.GetProcessById(process.ProcessId);
+                return running.StartTime.ToUniversalTime().Ticks == process.StartTimeUtcTicks;
+            }
+            catch { return false; }
+        });
+    }
+
     private void StartRefresh()
     {
         // At most one scan runs at a time, and none starts while the cached result is still within

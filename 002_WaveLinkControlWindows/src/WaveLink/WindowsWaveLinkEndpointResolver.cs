@@ -28,7 +28,7 @@ internal sealed class WindowsWaveLinkEndpointResolver
             using var document = JsonDocument.Parse(File.ReadAllBytes(path));
             // The port must be an integer in 1..65535; a string, a fraction or 0 falls through to
             // the fallback.
-            if (document.RootElement.TryGetProperty("port", out var port) &&
+            if (document.RootElement.TryGetProperty("port", out var port) && port.ValueKind == JsonValueKind.Number &&
                 port.TryGetInt32(out var value) && value is > 0 and <= 65535)
             {
                 var endpoint = new Uri($"ws://127.0.0.1:{value}");
@@ -37,12 +37,12 @@ internal sealed class WindowsWaveLinkEndpointResolver
                 return endpoint;
             }
             log.Warning("wavelink", "wavelink.endpoint_file_invalid", "Wave Link's endpoint file did not contain a valid port.",
-                metadata: new Dictionary<string, object?> { ["source"] = path });
+                details: new Dictionary<string, object?> { ["source"] = path });
         }
         catch (FileNotFoundException)
         {
             log.Trace("wavelink", "wavelink.endpoint_file_missing", "Wave Link's dynamic endpoint file is not available yet.",
-                metadata: new Dictionary<string, object?> { ["source"] = path });
+                details: new Dictionary<string, object?> { ["source"] = path });
         }
         catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
         {
