@@ -12,8 +12,8 @@ static class Program
         // SetAutoApplyOnStartup(false): the startup hook must not silently apply a
         // downloaded release and relaunch the process.
         VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
-        Application.SetColorMode(SystemColorMode.Dark);
         ApplicationConfiguration.Initialize();
+        Application.SetColorMode(SystemColorMode.Dark);
         // The Local\ mutex allows one copy per user session. The using keeps it held until Main
         // returns, and a second copy shows this notice and exits.
         using var instanceMutex = new Mutex(true, @"Local\QUANOLIA.WaveLinkControl.Windows", out var owned);

@@ -22,7 +22,7 @@ public sealed class DiagnosticBundleTests
                 version = "3.0.0.1891", address = "192.168.1.20", requestId = 7, channelState = new { channelCount = 3, mixCount = 6, deviceName = "Alice's Wave:3" },
             }),
             Line("wavelink", "wavelink.secret_event", "Alice", new { channelCount = 1 }),
-            Line("private.category", "bridge.info", "Alice", new { port = 58964, status = "Alice" }),
+            Line("private.category", "bridge.info", "Alice", new { port = "58964", status = "Alice", count = "12 Alice" }),
             "not json at all",
         ]);
         var capture = Path.Combine(root, "capture.jsonl");

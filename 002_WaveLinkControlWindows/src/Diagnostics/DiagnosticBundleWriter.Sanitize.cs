@@ -35,7 +35,9 @@ internal static partial class DiagnosticBundleWriter
         {
             if (value is JsonObject nested) { Collect(nested, details); continue; }
             if (value is not JsonValue leaf) continue;
+            // Core logs its counts as text, so a whole number written as a string counts too.
             if (Counts.Contains(key) && leaf.GetValueKind() == JsonValueKind.Number) details[key] = leaf.DeepClone();
+            else if (Counts.Contains(key) && leaf.TryGetValue<string>(out var digits) && long.TryParse(digits, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var count)) details[key] = count;
             else if (leaf.TryGetValue<string>(out var text) && (States.Contains(text) || Methods.Contains(text)
                 // A dotted address would pass as a version, so versions count only under a version key.
                 || IsVersion(text) && key.Contains("version", StringComparison.OrdinalIgnoreCase))) details[key] = text;
