@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
+using MessagePack;
 using WaveLinkControl.Core.Bridge;
 using WaveLinkControl.Core.Presets;
 using WaveLinkControl.Core.State;
@@ -46,19 +46,26 @@ internal sealed class BridgeFixture : IAsyncDisposable
         return fixture;
     }
 
+    /// <summary>A request written as JSON, encoded the way controllers send it.</summary>
+    public static byte[] Pack(string json) => MessagePackSerializer.ConvertFromJson(json);
+
     /// <summary>Opens a controller connection and sends one request frame.</summary>
-    public async Task<NetworkStream> SendAsync(string json)
+    public Task<NetworkStream> SendAsync(string json) => SendAsync(Pack(json));
+
+    public async Task<NetworkStream> SendAsync(byte[] body)
     {
         var client = new TcpClient();
         await client.ConnectAsync("127.0.0.1", Server.Port);
         var stream = client.GetStream();
-        await WriteFrameAsync(stream, Encoding.UTF8.GetBytes(json));
+        await WriteFrameAsync(stream, body);
         return stream;
     }
 
-    public async Task<JsonElement> RequestAsync(string json)
+    public Task<JsonElement> RequestAsync(string json) => RequestAsync(Pack(json));
+
+    public async Task<JsonElement> RequestAsync(byte[] body)
     {
-        await using var stream = await SendAsync(json);
+        await using var stream = await SendAsync(body);
         return (await ReadFrameAsync(stream))!.Value;
     }
 
@@ -77,7 +84,7 @@ internal sealed class BridgeFixture : IAsyncDisposable
         if (await stream.ReadAtLeastAsync(header, 4, throwOnEndOfStream: false, timeout.Token) < 4) return null;
         var body = new byte[BinaryPrimitives.ReadUInt32BigEndian(header)];
         await stream.ReadExactlyAsync(body, timeout.Token);
-        return JsonDocument.Parse(body).RootElement;
+        return JsonDocument.Parse(MessagePackSerializer.ConvertToJson(body)).RootElement;
     }
 
     public async ValueTask DisposeAsync()

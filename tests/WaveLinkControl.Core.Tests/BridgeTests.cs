@@ -1,5 +1,8 @@
-using System.Text;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using WaveLinkControl.Core.Bridge;
+using WaveLinkControl.Core.State;
 using WaveLinkControl.Core.WaveLink;
 using static WaveLinkControl.Core.Tests.StandInFixture;
 
@@ -151,7 +154,7 @@ public sealed class BridgeTests
     {
         await using var fixture = await BridgeFixture.StartedAsync();
         var requestId = Guid.NewGuid();
-        foreach (var bad in new[] { "{not json", """{"channelID":"x"}""", $$"""{"action":"setMute","requestID":"{{requestId}}"}""", """{"action":"reboot"}""" })
+        foreach (var bad in new[] { [0x81, 0xc1], BridgeFixture.Pack("""{"channelID":"x"}"""), BridgeFixture.Pack($$"""{"action":"setMute","requestID":"{{requestId}}"}"""), BridgeFixture.Pack("""{"action":"reboot"}""") })
         {
             var reply = await fixture.RequestAsync(bad);
             Assert.Equal(("error", false), (reply.GetProperty("action").GetString(), reply.GetProperty("success").GetBoolean()));
@@ -162,9 +165,26 @@ public sealed class BridgeTests
 
         await using var oversized = await fixture.SendAsync("{}");
         await BridgeFixture.ReadFrameAsync(oversized);
-        var client = new System.Net.Sockets.TcpClient();
+        var client = new TcpClient();
         await client.ConnectAsync("127.0.0.1", fixture.Server.Port);
-        await BridgeFixture.WriteFrameAsync(client.GetStream(), Encoding.UTF8.GetBytes("{}"), length: 1 << 20);
+        await BridgeFixture.WriteFrameAsync(client.GetStream(), BridgeFixture.Pack("{}"), length: 1 << 20);
         Assert.Null(await BridgeFixture.ReadFrameAsync(client.GetStream()));
+    }
+
+    [Fact]
+    public async Task ATakenPreferredPortFallsBackOnlyWhenAllowed()
+    {
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+        var state = new WaveLinkStateStore(Directory.CreateTempSubdirectory().FullName);
+        await using var fallback = new BridgeServer(null!, state, new(Port: port, FallbackToDynamicPort: true), NullBridgeLogger.Instance);
+        await fallback.StartAsync(CancellationToken.None);
+        Assert.True(fallback.IsRunning);
+        Assert.NotEqual(port, fallback.Port);
+
+        await using var strict = new BridgeServer(null!, state, new(Port: port), NullBridgeLogger.Instance);
+        await Assert.ThrowsAsync<SocketException>(() => strict.StartAsync(CancellationToken.None));
+        taken.Stop();
     }
 }

@@ -2,8 +2,8 @@ using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
+using MessagePack;
 using WaveLinkControl.Core.Protocol;
 using WaveLinkControl.Core.State;
 
@@ -11,7 +11,7 @@ namespace WaveLinkControl.Core.Bridge;
 
 /// <summary>
 /// LAN listener for controllers. Every message is a 4-byte big-endian length followed by that many
-/// bytes of UTF-8 JSON. A command client gets one reply and is closed; a connection the router
+/// bytes holding one MessagePack value, converted to and from the router's JSON at the wire. A command client gets one reply and is closed; a connection the router
 /// marks persistent stays open and receives pushed snapshots and heartbeats.
 /// </summary>
 public sealed class BridgeServer : IAsyncDisposable
@@ -195,8 +195,8 @@ public sealed class BridgeServer : IAsyncDisposable
                 if (!await ReadExactlyAsync(stream, body, token).ConfigureAwait(false)) return;
 
                 JsonElement request = default;
-                try { using var document = JsonDocument.Parse(body); request = document.RootElement.Clone(); }
-                catch (JsonException) { }
+                try { using var document = JsonDocument.Parse(MessagePackSerializer.ConvertToJson(body)); request = document.RootElement.Clone(); }
+                catch (Exception exception) when (exception is JsonException or MessagePackSerializationException) { }
                 BridgeRouterResult result;
                 try { result = await router.HandleAsync(new BridgeRequestContext(connection.Id, connection.IsPersistent, request), token).ConfigureAwait(false); }
                 catch (Exception exception) when (!token.IsCancellationRequested)
@@ -244,10 +244,10 @@ public sealed class BridgeServer : IAsyncDisposable
 
     private static byte[] Frame(string payload)
     {
-        var length = Encoding.UTF8.GetByteCount(payload);
-        var frame = new byte[4 + length];
-        BinaryPrimitives.WriteUInt32BigEndian(frame, (uint)length);
-        Encoding.UTF8.GetBytes(payload, frame.AsSpan(4));
+        var body = MessagePackSerializer.ConvertFromJson(payload);
+        var frame = new byte[4 + body.Length];
+        BinaryPrimitives.WriteUInt32BigEndian(frame, (uint)body.Length);
+        body.CopyTo(frame, 4);
         return frame;
     }
 

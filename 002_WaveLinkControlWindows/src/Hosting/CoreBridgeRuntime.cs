@@ -71,7 +71,7 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
             new CoreBridgeLogger(log),
             applications,
             applicationIcons);
-        server = new BridgeServer(router, state, new BridgeServerOptions(), new CoreBridgeLogger(log));
+        server = new BridgeServer(router, state, new BridgeServerOptions(Port: 58964, FallbackToDynamicPort: true), new CoreBridgeLogger(log));
         // Server status changes are raised again as the runtime's own StatusChanged, with this
         // runtime as sender.
         server.StatusChanged += (_, _) => StatusChanged?.Invoke(this, EventArgs.Empty);
