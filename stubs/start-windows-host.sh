@@ -38,7 +38,8 @@ sleep 3
 logs=$(find "$drive/users" -maxdepth 1 -mindepth 1 -type d ! -name Public | head -n 1)/AppData/Local/Wave\ Link\ Control/Logs
 started() { cat "$logs"/*.jsonl 2>/dev/null | grep '"bridge.core_started"' || true; }
 before=$(started | wc -l)
-wine "$build/host/WaveLinkControl.Windows.exe" >"$build/host.log" 2>&1 &
+# Under Wine, .NET's W^X memory mapping crashed the CLR mid update download (0x80131506), so it is off.
+DOTNET_EnableWriteXorExecute=0 wine "$build/host/WaveLinkControl.Windows.exe" >"$build/host.log" 2>&1 &
 
 port=""
 for _ in $(seq 1 90); do
