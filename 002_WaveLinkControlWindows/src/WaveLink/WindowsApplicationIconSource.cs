@@ -770,7 +770,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
         return ApplicationIconLookup.AddOrMerge(apps, candidate);
     }
 
-    private static bool IsAllowedLocalExecutable(string path) =>
+    internal static bool IsAllowedLocalExecutable(string path) =>
         LocalExecutablePathSyntax.IsAllowed(path) && IsAllowedLocalPath(path, false);
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetDriveTypeW", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
