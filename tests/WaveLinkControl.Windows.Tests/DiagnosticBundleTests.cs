@@ -4,6 +4,7 @@ using WaveLinkControl.Windows.Diagnostics;
 
 namespace WaveLinkControl.Windows.Tests;
 
+[Collection("LocalApplicationData")]
 public sealed class DiagnosticBundleTests
 {
     private static string Line(string category, string eventName, string message, object? details) =>
@@ -56,5 +57,26 @@ public sealed class DiagnosticBundleTests
         File.WriteAllBytes(capture, new byte[4 * 1024 * 1024 + 1]);
         Assert.Throws<InvalidDataException>(() => DiagnosticBundleWriter.Write(Path.Combine(root, "bundle.zip"), new { }, Path.Combine(root, "missing"), capture));
         Assert.Equal(["capture.jsonl"], Directory.GetFiles(root).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void LoggingGoesOnAfterARollOverFailsToOpenItsFile()
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            using var log = JsonFileLog.CreateDefault();
+            var stem = Path.Combine(log.DirectoryPath, $"wavelink-control-{DateTime.UtcNow:yyyy-MM-dd}");
+            File.WriteAllBytes(stem + ".jsonl", new byte[10 * 1024 * 1024 - 1]);
+            log.Info("test", "test.fills", "Takes the day file past its limit.");
+            // The roll-over file cannot be opened once, then can.
+            Directory.CreateDirectory(stem + "-1.jsonl");
+            log.Info("test", "test.lost", "Cannot be written.");
+            Directory.Delete(stem + "-1.jsonl");
+            log.Info("test", "test.after", "Written to the roll-over file.");
+            Assert.Contains("test.after", File.ReadAllText(stem + "-1.jsonl"));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
     }
 }

@@ -3,6 +3,7 @@ using WaveLinkControl.Windows.WaveLink;
 
 namespace WaveLinkControl.Windows.Tests;
 
+[Collection("LocalApplicationData")]
 public sealed class EndpointResolverTests
 {
     [Fact]

@@ -141,7 +141,7 @@ public sealed class PresetExecutor
                 linkedCancellation.Token).ConfigureAwait(false);
             return new FadeResult(operation.ChangeCount, succeeded);
         }
-        catch (OperationCanceledException) when (linkedCancellation.IsCancellationRequested)
+        catch (OperationCanceledException) when (linkedCancellation.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
         {
             return new FadeResult(operation.ChangeCount, Succeeded: false);
         }

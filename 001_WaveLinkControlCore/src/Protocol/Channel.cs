@@ -14,7 +14,7 @@ public sealed record Channel()
     public IReadOnlyList<Mix> Mixes { get; init; } = Array.Empty<Mix>();
     public string Name { get; init; } = "";
 
-    // Wave Link uses percentage range 0..100
+    // Wave Link 3 sends 0..1; snapshots and presets read a value above 1 as a percentage
     public double Level { get; init; } = 0;
     /// <summary>
     /// Null when there is no image, and the snapshot then carries null ImageData.

@@ -5,7 +5,7 @@ namespace WaveLinkControl.Core.Protocol;
 /// </summary>
 public sealed record Mix()
 {
-    // Wave Link uses percentage range 0..100
+    // Wave Link 3 sends 0..1; snapshots and presets read a value above 1 as a percentage
     public double Level { get; init; } = 0;
     public bool IsMuted { get; init; } = false;
     public string Id { get; init; } = "";

@@ -55,7 +55,7 @@ internal sealed class JsonFileLog : IDisposable
         var date=DateOnly.FromDateTime(DateTime.UtcNow);
         // A new file is opened on a UTC date change or once the current file reaches 10 MiB.
         if(writer is not null&&currentDate==date&&writer.BaseStream.Length<MaxFileBytes) return;
-        writer?.Dispose(); currentDate=date; var stem=$"wavelink-control-{date:yyyy-MM-dd}"; sequence=0; string path;
+        writer?.Dispose(); writer=null; currentDate=date; var stem=$"wavelink-control-{date:yyyy-MM-dd}"; sequence=0; string path;
         // Skips full files, so a restart appends to the first day file still under the limit: with
         // "-2026-01-01" and "-1" full, "-2" is used.
         do{var suffix=sequence==0?string.Empty:$"-{sequence}"; path=Path.Combine(directory,stem+suffix+".jsonl"); sequence++;}while(File.Exists(path)&&new FileInfo(path).Length>=MaxFileBytes);

@@ -176,9 +176,8 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
         // Cached state loads before any connection so the first snapshot and heartbeat read saved
         // values.
         await state.LoadAsync(cancellationToken).ConfigureAwait(false);
-        // Subscribed on each start and never removed, so starting again after a stop adds another
-        // handler.
-        state.Changed += (_, _) => StatusChanged?.Invoke(this, EventArgs.Empty);
+        // Subscribed on each start and removed on stop and dispose, so a restart keeps one handler.
+        state.Changed += OnStateChanged;
         // The store and snapshot events must be subscribed before the first connection starts.
         await client.StartAsync(cancellationToken).ConfigureAwait(false);
         await server.StartAsync(cancellationToken).ConfigureAwait(false);
@@ -201,6 +200,7 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
         // State is saved before the transports stop, so a failed save throws and leaves both
         // running.
         await state.SaveAsync(cancellationToken).ConfigureAwait(false);
+        state.Changed -= OnStateChanged;
         await server.StopAsync().ConfigureAwait(false);
         await client.StopAsync(cancellationToken).ConfigureAwait(false);
         log.Info("bridge", "bridge.core_stopped", "Stopped Core bridge server and Wave Link WebSocket supervisor.");
@@ -213,6 +213,7 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
         client.SnapshotChanged -= OnSnapshotChanged;
         client.Diagnostic -= OnDiagnostic;
         client.ProtocolCaptureStatusChanged -= OnProtocolCaptureStatusChanged;
+        state.Changed -= OnStateChanged;
         applicationIcons.Changed -= OnApplicationIconsChanged;
         applicationIcons.Dispose();
         applications.Dispose();
@@ -230,6 +231,11 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
     private void OnSnapshotChanged(object? sender, WaveLinkSnapshotChangedEventArgs arguments)
     {
         PublishSnapshot();
+        StatusChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void OnStateChanged(object? sender, EventArgs arguments)
+    {
         StatusChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -45,11 +45,14 @@ internal sealed class UpdateDialog : Form
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
+        // Labels do not dispose the fonts they are given, so the form releases the heading's font.
+        var headingFont = new Font(Font.FontFamily, 14f, FontStyle.Bold);
+        Disposed += (_, _) => headingFont.Dispose();
         var heading = new Label
         {
             Text = updates == null ? "What's new" : "A Wave Link Control update is available",
             AutoSize = true, Dock = DockStyle.Fill,
-            Font = new Font(Font.FontFamily, 14f, FontStyle.Bold),
+            Font = headingFont,
             Margin = new Padding(0, 0, 0, 6),
         };
         statusLabel = new Label { AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 12) };
@@ -149,7 +152,7 @@ internal sealed class UpdateDialog : Form
             progress.Visible = false;
             UpdateLabels();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
             // The user closed the dialog mid-download — nothing was applied; not an error state.
         }

@@ -69,9 +69,10 @@ internal sealed class WindowsInstalledApplicationCandidates : IRunningApplicatio
         try
         {
             var shellType = Type.GetTypeFromProgID("Shell.Application");
-            if (shellType is null || (shell = Activator.CreateInstance(shellType)) is null) return [];
+            // Without the apps folder the catch below keeps the packages and the shortcut scan still runs.
+            if (shellType is null || (shell = Activator.CreateInstance(shellType)) is null) throw new COMException("Shell.Application is unavailable.");
             folder = ((dynamic)shell).NameSpace("shell:AppsFolder");
-            if (folder is null || (items = ((dynamic)folder).Items()) is null) return [];
+            if (folder is null || (items = ((dynamic)folder).Items()) is null) throw new COMException("The shell's apps folder is unavailable.");
             var stopwatch = Stopwatch.StartNew();
             const int maximumShellEntries = 1024;
             dynamic dynamicItems = items;
