@@ -15,7 +15,7 @@ if ! command -v wine >/dev/null || ! command -v Xvfb >/dev/null || ! command -v 
 fi
 
 build=$root/.wine-build
-dotnet publish 002_WaveLinkControlWindows -c Release -r win-x64 --self-contained -o "$build/host" -v quiet -nologo -clp:ErrorsOnly
+dotnet publish WaveLinkControl.Windows -c Release -r win-x64 --self-contained -o "$build/host" -v quiet -nologo -clp:ErrorsOnly
 dotnet publish stubs/WaveLinkStandIn -c Release -r win-x64 --self-contained -o "$build/standin" -v quiet -nologo -clp:ErrorsOnly
 
 if [ -z "${DISPLAY:-}" ]; then
