@@ -121,21 +121,21 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
             string? icon = null;
             // Default result used when the source throws, so the failure is counted as
             // extractionFailed with no match source.
-            ApplicationIconResolution reason = new(
+            ApplicationIconResolution resolution = new(
                 null,
                 "extractionFailed",
                 "none",
                 ApplicationIconLookup.ClassifyIdentifier(item.Id));
             try
             {
-                reason = this.source is IApplicationIconDiagnosticSource diagnostics
+                resolution = this.source is IApplicationIconDiagnosticSource diagnostics
                     ? diagnostics.ResolveWithDiagnostics(item.Id, item.Name)
                     : new ApplicationIconResolution(
                         this.source.ResolveIcon(item.Id, item.Name),
                         "unknown",
                         "none",
                         ApplicationIconLookup.ClassifyIdentifier(item.Id));
-                icon = reason.IconData;
+                icon = resolution.IconData;
             }
             catch
             {
@@ -175,7 +175,7 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
                     resolved = true;
                 }
                 // Any outcome not listed, including resolved outcomes, is counted as a match.
-                string reasonKey = reason.Outcome switch
+                string reasonKey = resolution.Outcome switch
                 {
                     "noCatalogMatch" => "iconNoCatalogMatchCount",
                     "ambiguous" => "iconAmbiguousMatchCount",
@@ -187,7 +187,7 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
                 this.IncrementReason(reasonKey);
                 if (icon is not null)
                 {
-                    var terminalKey = reason.Outcome switch
+                    var terminalKey = resolution.Outcome switch
                     {
                         "resolvedPackage" => "iconPackageResolvedCount",
                         "resolvedShell" => "iconShellResolvedCount",
@@ -195,7 +195,7 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
                     };
                     this.IncrementReason(terminalKey);
                 }
-                var sourceKey = reason.MatchSource switch
+                var sourceKey = resolution.MatchSource switch
                 {
                     "alias" => "iconAliasMatchCount",
                     "displayName" => "iconDisplayNameMatchCount",
@@ -203,7 +203,7 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
                     _ => "iconNoMatchCount"
                 };
                 this.IncrementReason(sourceKey);
-                switch (reason.Reason)
+                switch (resolution.Reason)
                 {
                     case "emptyCatalog": this.IncrementReason("iconEmptyCatalogCount"); break;
                     case "nameAbsent": this.IncrementReason("iconNameAbsentCount"); break;
@@ -214,7 +214,7 @@ public sealed class ApplicationIconCache(IApplicationIconSource source, IBridgeL
                 {
                     this.IncrementReason("iconIdEqualsNameCount");
                 }
-                this.IncrementReason(reason.IdentifierClass switch
+                this.IncrementReason(resolution.IdentifierClass switch
                 {
                     "localPath" => "iconIdLocalPathCount",
                     "aumid" => "iconIdAumidCount",

@@ -91,7 +91,7 @@ public static class ApplicationIdentityCorrelation
     /// "C:\App.exe" matches "c:\app.exe".
     /// </summary>
     private static HashSet<string> Set(IEnumerable<string> values) =>
-        new(values.Where(x => !string.IsNullOrWhiteSpace(x)).Cast<string>(), StringComparer.OrdinalIgnoreCase);
+        new(values.Where(x => !string.IsNullOrWhiteSpace(x)), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Keeps only letters and digits, upper-cased, so "Wave-Link 2" becomes "WAVELINK2".

@@ -88,9 +88,9 @@ public sealed class PresetExecutor
                 easing,
                 cancellationToken))).ConfigureAwait(false);
 
-        foreach (var (ChangeCount, Succeeded) in results)
+        foreach (var (changeCount, succeeded) in results)
         {
-            summary.AddResult(ChangeCount, Succeeded);
+            summary.AddResult(changeCount, succeeded);
         }
 
         return new AudioPresetRestoreSummary(

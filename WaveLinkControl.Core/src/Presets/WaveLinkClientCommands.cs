@@ -128,16 +128,16 @@ public sealed class WaveLinkClientCommands : IWaveLinkCommands
         return true;
     }
 
-        public async Task<bool> LaunchWaveLinkAsync(CancellationToken cancellationToken = default)
+    public async Task<bool> LaunchWaveLinkAsync(CancellationToken cancellationToken = default)
+    {
+        // A launcher result of false is passed through, while starting the client directly
+        // always reports true.
+        if (_launchWaveLink is not null)
         {
-            // A launcher result of false is passed through, while starting the client directly
-            // always reports true.
-            if (_launchWaveLink is not null)
-            {
-                return await _launchWaveLink(cancellationToken).ConfigureAwait(false);
-            }
-
-            await _client.StartAsync(cancellationToken).ConfigureAwait(false);
-            return true;
+            return await _launchWaveLink(cancellationToken).ConfigureAwait(false);
         }
+
+        await _client.StartAsync(cancellationToken).ConfigureAwait(false);
+        return true;
+    }
 }
