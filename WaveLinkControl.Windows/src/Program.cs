@@ -19,26 +19,26 @@ static class Program
         using var instanceMutex = new Mutex(true, @"Local\QUANOLIA.WaveLinkControl.Windows", out var owned);
         if (!owned) { AppMessageDialog.Show("Wave Link Control is already running. Look for its icon in the Windows notification area.", "Wave Link Control", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
         using var errorReporting = SentryDiagnostics.CreateDefault();
-        using var producerLog = JsonFileLog.CreateDefault();
+        using var log = JsonFileLog.CreateDefault();
         // The reporter's own transport outcome is recorded locally (state, category and
         // HTTP status only).
-        errorReporting.StatusObserver = (state, category, status) => producerLog.Info("diagnostics", "sentry." + state, "Error-report transport status.",
+        errorReporting.StatusObserver = (state, category, status) => log.Info("diagnostics", "sentry." + state, "Error-report transport status.",
             new Dictionary<string, object?> { ["category"] = category, ["httpStatus"] = status });
         errorReporting.Start();
         // The reporter is wired into the log before exception capture is installed, so captured
         // exceptions reach both.
-        producerLog.ErrorReporter = errorReporting.Report;
-        ExceptionCapture.Install(producerLog);
-        producerLog.Info("lifecycle", "host.starting", "Wave Link Control host is starting.", new Dictionary<string, object?> {
+        log.ErrorReporter = errorReporting.Report;
+        ExceptionCapture.Install(log);
+        log.Info("lifecycle", "host.starting", "Wave Link Control host is starting.", new Dictionary<string, object?> {
             ["version"] = Application.ProductVersion, ["processId"] = Environment.ProcessId,
             ["os"] = Environment.OSVersion.VersionString });
-        using var hostRuntime = WindowsHostRuntime.CreateDefault(producerLog);
-        using var tray = new TrayApplicationContext(hostRuntime, producerLog, errorReporting);
+        using var hostRuntime = WindowsHostRuntime.CreateDefault(log);
+        using var tray = new TrayApplicationContext(hostRuntime, log, errorReporting);
         hostRuntime.Start();
         Application.Run(tray);
         // Stop runs only after the tray's message loop has ended.
         hostRuntime.Stop();
-        producerLog.Info("lifecycle", "host.stopped", "Wave Link Control host stopped cleanly.");
+        log.Info("lifecycle", "host.stopped", "Wave Link Control host stopped cleanly.");
         // Flush before the usings dispose, so queued reports still get sent.
         errorReporting.Flush();
     }

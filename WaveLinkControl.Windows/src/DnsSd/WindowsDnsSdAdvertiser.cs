@@ -284,7 +284,7 @@ internal sealed class WindowsDnsSdAdvertiser : IServiceAdvertiser
                 properties = network.GetIPProperties();
                 ipv4Properties = properties.GetIPv4Properties();
             }
-            catch (Exception exception) when (exception is NetworkInformationException)
+            catch (NetworkInformationException)
             {
                 // The interface can change state while the candidate set is being built.
                 continue;

@@ -65,7 +65,7 @@ internal sealed class CoreBridgeRuntime : IBridgeRuntime, IAsyncDisposable
             commands,
             new PresetExecutor(commands),
             state,
-            () => isAdvertising(),
+            isAdvertising,
             () => PersistentClientCount,
             () => client.ConnectionState == WaveLinkConnectionState.Connected,
             new CoreBridgeLogger(log),

@@ -443,7 +443,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private void RefreshCaptureStatus()
     {
         var status = runtime.ProtocolCaptureStatus;
-        // captureStarting covers the gap before the runtime reports Running, so capture and export
+        // captureStarting covers the gap before the runtime reports Capturing, so capture and export
         // cannot start together.
         bool working = captureStarting || status.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing;
         captureItem.Enabled = !working && !bundleExporting;

@@ -78,7 +78,7 @@ internal sealed class WindowsHostRuntime : IHostStatusSource, IDisposable
         return bridge.GetApplicationIdentityCountsAsync();
     }
 
-    /// <summary>Starts a 30-minute best-effort local capture beside the rolling diagnostic log.</summary>
+    /// <summary>Starts a best-effort local capture of up to 60 seconds beside the rolling diagnostic log.</summary>
     public Task<ProtocolCaptureStatus> StartProtocolCaptureAsync(CancellationToken cancellationToken = default)
     {
         // The capture goes under the per-user local application data folder; CreateDirectory does

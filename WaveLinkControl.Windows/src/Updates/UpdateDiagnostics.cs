@@ -12,8 +12,7 @@ internal static class UpdateDiagnostics
         if (!UpdateFailureClassifier.IsAllowedKey(key)) return;
         // Logs a fixed placeholder exception so the original message, stack and any URLs never
         // reach the log.
-        var safe = new UpdateFailureException();
-        log.Error("updates", key, "An update operation failed.", safe);
+        log.Error("updates", key, "An update operation failed.", new UpdateFailureException());
     }
 
     private sealed class UpdateFailureException : Exception

@@ -131,7 +131,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             var packages = new PackageManager().FindPackagesForUser(string.Empty).Take(512);
             foreach (Package package in packages)
             {
-                if (apps.Count >= 2048 || catalogTimer.Elapsed > TimeSpan.FromSeconds(3))
+                if (apps.Count >= MaximumCatalogEntries || catalogTimer.Elapsed > TimeSpan.FromSeconds(3))
                     break;
                 try
                 {
@@ -148,7 +148,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                     {
                         var id = entry.AppUserModelId;
                         var displayName = entry.DisplayInfo.DisplayName;
-                        if (!string.IsNullOrWhiteSpace(id) && id.Length <= 4096 && !string.IsNullOrWhiteSpace(displayName) && displayName.Length <= 256 && apps.Count < 2048)
+                        if (!string.IsNullOrWhiteSpace(id) && id.Length <= 4096 && !string.IsNullOrWhiteSpace(displayName) && displayName.Length <= 256 && apps.Count < MaximumCatalogEntries)
                         {
                             string key = "package:" + id;
                             // When the manifest already produced this key, its display names and
@@ -194,7 +194,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             // nearly spent.
             foreach (var process in WindowsApplicationInventory.CaptureWithAudioSessions(remaining < TimeSpan.FromSeconds(2) ? remaining : TimeSpan.FromSeconds(2)))
             {
-                if (apps.Count >= 2048 || catalogTimer.Elapsed > TimeSpan.FromSeconds(5))
+                if (apps.Count >= MaximumCatalogEntries || catalogTimer.Elapsed > TimeSpan.FromSeconds(5))
                     break;
                 try
                 {
@@ -227,7 +227,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
         foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
-            if (apps.Count >= 2048 || catalogTimer.Elapsed > TimeSpan.FromSeconds(8))
+            if (apps.Count >= MaximumCatalogEntries || catalogTimer.Elapsed > TimeSpan.FromSeconds(8))
                 break;
             try
             {
@@ -237,7 +237,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                     continue;
                 foreach (string subKeyName in appPaths.GetSubKeyNames().Take(512))
                 {
-                    if (apps.Count >= 2048 || catalogTimer.Elapsed > TimeSpan.FromSeconds(8))
+                    if (apps.Count >= MaximumCatalogEntries || catalogTimer.Elapsed > TimeSpan.FromSeconds(8))
                         break;
                     try
                     {
@@ -298,7 +298,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             const int limit = 1024;
             // The item count comes from COM and is capped at 1024 before it drives the loop.
             int count = Math.Min(limit, (int)((dynamic)items).Count);
-            for (int i = 0; i < count && apps.Count < 2048 && timer.Elapsed < TimeSpan.FromSeconds(7); i++)
+            for (int i = 0; i < count && apps.Count < MaximumCatalogEntries && timer.Elapsed < TimeSpan.FromSeconds(7); i++)
             {
                 object? item = null;
                 try
@@ -307,12 +307,9 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                     if (item is null)
                         continue;
                     string candidateName = ((dynamic)item).Name;
-                    var appIdValue = ((dynamic)item).ExtendedProperty("System.AppUserModel.ID");
-                    var linkValue = ((dynamic)item).ExtendedProperty("System.Link.TargetParsingPath");
-                    var pathValue = ((dynamic)item).Path;
-                    string? appId = appIdValue as string;
-                    string? link = linkValue as string;
-                    string? itemPath = pathValue as string;
+                    string? appId = ((dynamic)item).ExtendedProperty("System.AppUserModel.ID") as string;
+                    string? link = ((dynamic)item).ExtendedProperty("System.Link.TargetParsingPath") as string;
+                    string? itemPath = ((dynamic)item).Path as string;
                     if (string.IsNullOrWhiteSpace(candidateName) || candidateName.Length > 256)
                         continue;
                     // An item whose AppUserModelID matches a package entry only adds its shell
@@ -385,7 +382,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             ];
             var queue = new Queue<string>(roots.Where(root => IsAllowedLocalPath(root, true)).Distinct(StringComparer.OrdinalIgnoreCase));
             int visited = 0;
-            while (queue.Count > 0 && visited < 4096 && apps.Count < 2048 && timer.Elapsed < TimeSpan.FromSeconds(8))
+            while (queue.Count > 0 && visited < 4096 && apps.Count < MaximumCatalogEntries && timer.Elapsed < TimeSpan.FromSeconds(8))
             {
                 string directory = queue.Dequeue();
                 // Each dequeued directory is checked again, because the tree can change between
@@ -396,7 +393,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                 {
                     foreach (string entry in Directory.EnumerateFileSystemEntries(directory))
                     {
-                        if (++visited > 4096 || apps.Count >= 2048 || timer.Elapsed >= TimeSpan.FromSeconds(8))
+                        if (++visited > 4096 || apps.Count >= MaximumCatalogEntries || timer.Elapsed >= TimeSpan.FromSeconds(8))
                         {
                             break;
                         }
@@ -564,7 +561,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                          .Where(element => element.Name.LocalName == "Application")
                          .Take(32))
             {
-            if (apps.Count >= 2048)
+            if (apps.Count >= MaximumCatalogEntries)
                 break;
             string? appId = (string?)application.Attribute("Id");
             // Rejects separators that could break the "family!appId" key or be read as a path.
@@ -622,10 +619,9 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
         string candidate = Path.GetFullPath(Path.Combine(directory, Path.Combine(parts)));
         if (!candidate.StartsWith(Path.TrimEndingDirectorySeparator(directory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return null;
-        string? result = executableOnly
+        return executableOnly
             ? IsAllowedLocalExecutable(candidate) ? candidate : null
             : IsAllowedLocalPath(candidate, false) ? candidate : null;
-        return result;
     }
 
     /// <summary>

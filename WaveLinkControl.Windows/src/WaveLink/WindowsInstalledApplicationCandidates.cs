@@ -118,8 +118,8 @@ internal sealed class WindowsInstalledApplicationCandidates : IRunningApplicatio
         var entries = 0;
         const int maximumRecursiveDepth = 6;
         var directories = 0;
-        // The scan is capped at 2048 entries, 256 directories and 2 seconds. Line 115 checks the
-        // entry and time caps again inside each directory.
+        // The scan is capped at 2048 entries, 256 directories and 2 seconds. The loop below checks
+        // the entry and time caps again inside each directory.
         while (queue.Count > 0 && entries < 2048 && directories < 256 && stopwatch.Elapsed < TimeSpan.FromSeconds(2))
         {
             var (directory, depth) = queue.Dequeue();
