@@ -420,10 +420,10 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
                                 using var input = File.OpenRead(entry);
                                 // Internet shortcuts over 32 KB or empty are skipped. At most
                                 // 32769 characters are read and parsed.
-                                if (input.Length <= 0 || input.Length > 32768)
+                                if (input.Length <= 0 || input.Length > ShortcutIconMetadata.MaximumTextLength)
                                     continue;
                                 using var reader = new StreamReader(input);
-                                var characters = new char[32769];
+                                var characters = new char[ShortcutIconMetadata.MaximumTextLength + 1];
                                 int length = reader.ReadBlock(characters, 0, characters.Length);
                                 target = ShortcutIconMetadata.ParseInternetShortcut(new string(characters, 0, length));
                             }
