@@ -223,7 +223,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         await CheckForUpdatesAsync(manual: false);
     }
 
-    private async System.Threading.Tasks.Task CheckForUpdatesAsync(bool manual)
+    private async Task CheckForUpdatesAsync(bool manual)
     {
         // A check already in flight, shutdown, or any open dialog skips the call without a
         // message. A timer tick that arrives during a dialog is dropped, not queued.
@@ -375,7 +375,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             UpdateStatus current = new(
                 UpdateResult.Current,
-                System.Windows.Forms.Application.ProductVersion,
+                Application.ProductVersion,
                 updates.CurrentNotes);
             using UpdateDialog dialog = new(current, trayIcon, null, null, null, null);
             dialog.ShowDialog();
@@ -484,7 +484,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var capture = runtime.ProtocolCaptureStatus;
         ShowDeveloperMessage(
             $"Generated: {DateTimeOffset.UtcNow:O}\n" +
-            $"Host version: {System.Windows.Forms.Application.ProductVersion}\n" +
+            $"Host version: {Application.ProductVersion}\n" +
             $"Wave Link version: {status.WaveLinkVersion ?? "Unavailable"}\n" +
             $"Wave Link WebSocket: {(runtime.Current.IsWaveLinkConnected ? "Connected" : "Disconnected")}\n" +
             $"Channels: {status.ChannelCount}\n" +
@@ -536,7 +536,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             icon: MessageBoxIcon.Warning);
     }
 
-    private async System.Threading.Tasks.Task ReconnectFromTrayAsync()
+    private async Task ReconnectFromTrayAsync()
     {
         if (exiting || runtime.IsReconnectInProgress)
         {
@@ -589,7 +589,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    private async System.Threading.Tasks.Task CopyApplicationIdentityCountsAsync()
+    private async Task CopyApplicationIdentityCountsAsync()
     {
         if (exiting || dialogOpen || identityCounting)
         {
@@ -607,9 +607,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 return;
             }
 
-            System.Windows.Forms.Clipboard.SetText(
+            Clipboard.SetText(
                 "Wave Link Control application identity counts\n" +
-                $"Host version: {System.Windows.Forms.Application.ProductVersion}\n" +
+                $"Host version: {Application.ProductVersion}\n" +
                 $"Wave Link version: {runtime.GetProtocolDiagnosticsStatus().WaveLinkVersion ?? "Unavailable"}\n" +
                 $"Processes examined (up to 4096, 5 second budget): {counts.ProcessCount}\n" +
                 $"Processes with path: {counts.ProcessPathCount}\nProcesses with AUMID: {counts.ProcessAumidCount}\n" +
@@ -646,7 +646,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    private async System.Threading.Tasks.Task StartProtocolCaptureAsync()
+    private async Task StartProtocolCaptureAsync()
     {
         if (exiting || dialogOpen || captureStarting || bundleExporting || runtime.ProtocolCaptureStatus.Phase == Core.WaveLink.ProtocolCapturePhase.Capturing)
         {
@@ -698,7 +698,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    private async System.Threading.Tasks.Task ExportDiagnosticBundleAsync()
+    private async Task ExportDiagnosticBundleAsync()
     {
         if (exiting
             || dialogOpen
@@ -722,7 +722,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 DefaultExt = "zip",
                 AddExtension = true,
                 OverwritePrompt = true,
-                FileName = $"Wave-Link-Control-{System.Windows.Forms.Application.ProductVersion}-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}.zip"
+                FileName = $"Wave-Link-Control-{Application.ProductVersion}-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}.zip"
             };
             if (save.ShowDialog() != DialogResult.OK)
             {
@@ -736,9 +736,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
             {
                 manifestVersion = 1,
                 generatedAt = DateTimeOffset.UtcNow,
-                hostVersion = System.Windows.Forms.Application.ProductVersion,
+                hostVersion = Application.ProductVersion,
                 operatingSystem = "Windows",
-                operatingSystemVersion = System.Environment.OSVersion.Version.ToString(),
+                operatingSystemVersion = Environment.OSVersion.Version.ToString(),
                 protocol = status,
                 iconDataPolicy = "Assigned applications with upstream icon data. Windows icon cache resolution counts are in recent events.",
                 host = new
@@ -779,7 +779,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             string destination = save.FileName;
             // The ZIP is written on the thread pool to keep the UI responsive. The await returns
             // to the UI thread for the message box.
-            await System.Threading.Tasks.Task.Run(() => DiagnosticBundleWriter.Write(
+            await Task.Run(() => DiagnosticBundleWriter.Write(
                 destination,
                 manifest,
                 runtime.LogDirectory,
@@ -858,7 +858,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         try
         {
             HostStatus current = runtime.Current;
-            string version = System.Windows.Forms.Application.ProductVersion;
+            string version = Application.ProductVersion;
             string summary =
                 $"Wave Link Control Windows Host\n" +
                 $"Version: {version}\n" +
@@ -874,7 +874,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 $"Error reporting: {diagnostics.StatusSummary}\n" +
                 $"Recommended action: {RecommendedAction(current)}\n" +
                 $"Logs: {runtime.LogDirectory}";
-            System.Windows.Forms.Clipboard.SetText(summary);
+            Clipboard.SetText(summary);
             log.Info(
                 "diagnostics",
                 "diagnostics.copied",

@@ -710,7 +710,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
             if (stream.Size > 1_048_576 || stream.Size == 0)
                 return null;
             using var input = stream.AsStreamForRead();
-            using var image = System.Drawing.Image.FromStream(input, useEmbeddedColorManagement: false, validateImageData: true);
+            using var image = Image.FromStream(input, useEmbeddedColorManagement: false, validateImageData: true);
             if (image.Width > 2048 || image.Height > 2048)
                 return null;
             using var bitmap = new Bitmap(64, 64);
@@ -769,7 +769,7 @@ internal sealed class WindowsApplicationIconSource : IApplicationIconDiagnosticS
     internal static bool IsAllowedLocalExecutable(string path) =>
         LocalExecutablePathSyntax.IsAllowed(path) && IsAllowedLocalPath(path, false);
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetDriveTypeW", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("kernel32.dll", EntryPoint = "GetDriveTypeW", ExactSpelling = true, CharSet = CharSet.Unicode)]
     private static extern uint GetDriveType(string rootPathName);
 
     /// <summary>
